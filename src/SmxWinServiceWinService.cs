@@ -29,6 +29,7 @@ namespace SmxWinService
 		{
 			// この呼び出しは、Windows.Forms コンポーネント デザイナで必要です。
 			InitializeComponent();
+			offlineFileName = System.Configuration.ConfigurationManager.AppSettings["offlineFileName"];
 		}
 
 		// このスレッドはサービスの実行用エントリ ポイントです。
