@@ -81,7 +81,7 @@ namespace SmxWinService
 			}
 			catch(System.Exception Exc2)
 			{
-				fileOwnerFlg = 1;
+				fileOwnerFlg = 0;
 			}
 		}
  
@@ -149,7 +149,7 @@ namespace SmxWinService
 				}
 				catch(System.Exception Exc2)
 				{
-					fileOwnerFlg = 1;
+					fileOwnerFlg = 0;
 				}
 			}
 		}

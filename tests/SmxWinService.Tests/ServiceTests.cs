@@ -65,6 +65,19 @@ namespace SmxWinService.Tests
 		}
 
 		[Fact]
+		public void StartWhileTheFileIsHeldElsewhereTakesItOnTheNextCommand()
+		{
+			var svc = Make(Root);
+			using(new FileStream(svc.offlineFileName, FileMode.Open, FileAccess.Read, FileShare.None))
+			{
+				svc.Start();
+			}
+			svc.Command(129);
+			Assert.True(Held(svc.offlineFileName));
+			svc.Halt();
+		}
+
+		[Fact]
 		public void StopResetsTheFileToTheRootElement()
 		{
 			var svc = Make("<authresource><a/><b/></authresource>");
@@ -115,6 +128,10 @@ namespace SmxWinService.Tests
 			File.Delete(svc.offlineFileName);
 			svc.Command(129);
 			Assert.False(File.Exists(svc.offlineFileName));
+			File.WriteAllText(svc.offlineFileName, Root);
+			svc.Command(129);
+			Assert.True(Held(svc.offlineFileName));
+			svc.Halt();
 		}
 	}
 }
