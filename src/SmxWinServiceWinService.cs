@@ -45,7 +45,7 @@ namespace SmxWinService
 		/// <summary>
 		/// 使用されているリソースに後処理を実行します。
 		/// </summary>
-		private void dp()
+		private void DisposeComponents()
 		{
 			if(components != null)
 			{
@@ -183,7 +183,7 @@ namespace SmxWinService
 			{
 				if( disposing )
 				{
-					dp();
+					DisposeComponents();
 				}
 			}
 			finally
